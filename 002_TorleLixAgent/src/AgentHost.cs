@@ -183,7 +183,7 @@ namespace TorleLix.Agent
         {
             // The service-account note is added only to failed Windows-authentication checks.
             // Every other result keeps its message as it is.
-            if (result == null || result.ok || connection == null || connection.AuthMode != TorleLix.Core.DatabaseAuthMode.Windows)
+            if (result == null || result.ok || connection == null || connection.AuthMode != AgentDatabaseAuthModes.Windows)
                 return result?.message;
 
             var account = string.IsNullOrWhiteSpace(_state.ServiceAccount) ? "حساب سرویس ویندوز" : _state.ServiceAccount;
@@ -423,7 +423,7 @@ namespace TorleLix.Agent
                 // carry a result.
                 if (outcome.Success && outcome.ResultJson != null)
                 {
-                    progress.Report("send", resultBytes: Encoding.UTF8.GetByteCount(outcome.ResultJson));
+                    progress.Report("send", bytes: Encoding.UTF8.GetByteCount(outcome.ResultJson));
                 }
                 // The flush waits at most ProgressFlushWait, so pending progress goes out before
                 // the result without holding up completion for long.
