@@ -29,7 +29,12 @@ namespace TorleLix.Tests
             var dll = Path.Combine(root, "stubs", "SqlServerStandIn", "bin", "Debug", "net10.0", "SqlServerStandIn.dll");
             var started = new ManualResetEventSlim();
             _process = new Process { StartInfo = new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 14331 --login sa:Secret123 --databases Acc,Acc1402") { UseShellExecute = false, RedirectStandardOutput = true } };
-            _process.OutputDataReceived += (sender, line) => { if (line.Data != null) { Output.Enqueue(line.Data); started.Set(); } };
+            _process.OutputDataReceived += (sender, line) =>
+            {
+                if (line.Data == null) return;
+                Output.Enqueue(line.Data);
+                if (line.Data.StartsWith("SQL Server stand-in on")) started.Set();
+            };
             _process.Start();
             _process.BeginOutputReadLine();
             Assert.True(started.Wait(TimeSpan.FromSeconds(30)), "the SQL Server stand-in did not start");
