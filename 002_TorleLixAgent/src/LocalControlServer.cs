@@ -179,7 +179,7 @@ namespace TorleLix.Agent
             {
                 return ControlResponse.Fail("سرور معتمد آسا در دسترس نیست: " + ex.GetBaseException().Message);
             }
-            catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 TorriTecLog.Warning("Control action {Action} failed: {Error}", request.action, ex.Message);
                 return ControlResponse.Fail(ex is System.Data.SqlClient.SqlException ? AccountingDatabase.DescribeSqlError(ex) : ex.Message);
