@@ -20,9 +20,7 @@ namespace TorleLix.Tests
 
         public PanelStandIn()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "TorleLix.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var project = Path.Combine(root, "stubs", "PanelStandIn");
+            var project = StubFolder("PanelStandIn");
             _process = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(project, "bin", "Debug", "net10.0", "PanelStandIn.dll") + "\"")
                 { WorkingDirectory = project, UseShellExecute = false });
             for (var attempt = 0; ; attempt++)
@@ -37,6 +35,14 @@ namespace TorleLix.Tests
                     Thread.Sleep(500);
                 }
             }
+        }
+
+        /// <summary>The folder of a stand-in project under stubs/ of this checkout.</summary>
+        public static string StubFolder(string project)
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "TorleLix.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            return Path.Combine(root, "stubs", project);
         }
 
         public async Task<JObject> PostAsync(string path, object body)

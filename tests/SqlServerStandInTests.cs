@@ -24,9 +24,7 @@ namespace TorleLix.Tests
 
         public SqlServerStandIn()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "TorleLix.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var dll = Path.Combine(root, "stubs", "SqlServerStandIn", "bin", "Debug", "net10.0", "SqlServerStandIn.dll");
+            var dll = Path.Combine(PanelStandIn.StubFolder("SqlServerStandIn"), "bin", "Debug", "net10.0", "SqlServerStandIn.dll");
             var started = new ManualResetEventSlim();
             _process = new Process { StartInfo = new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 14331 --login sa:Secret123 --databases Acc,Acc1402") { UseShellExecute = false, RedirectStandardOutput = true } };
             _process.OutputDataReceived += (sender, line) =>

@@ -195,7 +195,7 @@ namespace TorleLix.Agent
         {
             var settings = _state.Settings;
             // The plain panel address is the fallback whenever no login ticket can be had.
-            var fallback = settings.PanelBaseUrl.TrimEnd('/') + "/apps/accounting-sync/invoices";
+            var fallback = PlainPanelUrl(settings);
             if (!settings.IsPaired) return fallback;
 
             try
@@ -213,6 +213,11 @@ namespace TorleLix.Agent
                 TorriTecLog.Warning("Login ticket request failed: {Error}", ex.Message);
                 return fallback;
             }
+        }
+
+        internal static string PlainPanelUrl(TorleLix.Core.AgentSettings settings)
+        {
+            return settings.PanelBaseUrl.TrimEnd('/') + "/apps/accounting-sync/invoices";
         }
 
         public void RequestStatusReport()

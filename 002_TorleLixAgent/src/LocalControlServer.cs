@@ -142,8 +142,7 @@ namespace TorleLix.Agent
 
                     case AgentControl.Actions.OpenPanel:
                         var url = await _host.CreatePanelUrlAsync(request.Payload<CompanyPayload>().companyId, cancellationToken).ConfigureAwait(false);
-                        var plain = _state.Settings.PanelBaseUrl.TrimEnd('/') + "/apps/accounting-sync/invoices";
-                        return ControlResponse.Ok(new OpenPanelResult { url = url, singleSignOn = url != plain });
+                        return ControlResponse.Ok(new OpenPanelResult { url = url, singleSignOn = url != AgentHost.PlainPanelUrl(_state.Settings) });
 
                     case AgentControl.Actions.SetServer:
                         return SetServer(request.Payload<SetServerPayload>());
