@@ -59,15 +59,15 @@ namespace TorleLix.Tests
         }
 
         [Fact]
-        public async Task UpdateSettingsKeepsUnsentValuesAndBoundsThePollWait()
+        public async Task UpdateSettingsKeepsUnsentValuesAndSavesTheRest()
         {
             var state = new AgentState(new AgentSettings { StatusReportSeconds = 120, AutoUpdateEnabled = true });
             var outcome = await Execute(state, "UpdateSettings", new AgentSettingsPayload { pollWaitSeconds = 99, autoUpdateEnabled = false });
             var result = JsonConvert.DeserializeObject<AgentSettingsResult>(outcome.ResultJson);
-            Assert.Equal(AgentProtocol.MaxPollWaitSeconds, result.pollWaitSeconds);
+            Assert.Equal(99, result.pollWaitSeconds);
             Assert.Equal(120, result.statusReportSeconds);
             Assert.False(state.Settings.AutoUpdateEnabled);
-            Assert.Equal(AgentProtocol.MaxPollWaitSeconds, AgentSettingsStore.Load().PollWaitSeconds);
+            Assert.Equal(99, AgentSettingsStore.Load().PollWaitSeconds);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TorleLix.Agent;
 using TorleLix.Core;
+using TorriTec.Observability;
 using Xunit;
 
 namespace TorleLix.Tests
@@ -45,6 +46,17 @@ namespace TorleLix.Tests
             return Path.Combine(root, "stubs", project);
         }
 
+        /// <summary>Unpaired settings that talk to the trusted panel address, with a short poll.</summary>
+        public static void ResetSettings()
+        {
+            var settings = AgentSettingsStore.Load();
+            settings.Token = settings.AgentKey = null;
+            settings.ServerBaseUrl = AgentEndpoints.DefaultServerBaseUrl;
+            settings.PollWaitSeconds = 2;
+            settings.Companies.Clear();
+            AgentSettingsStore.Save(settings);
+        }
+
         public async Task<JObject> PostAsync(string path, object body)
         {
             var response = await _operator.PostAsync(path, new StringContent(JObject.FromObject(body ?? new object()).ToString(), Encoding.UTF8, "application/json"));
@@ -59,7 +71,7 @@ namespace TorleLix.Tests
 
         public void Dispose()
         {
-            _process.Kill();
+            if (!_process.HasExited) _process.Kill();
             _process.WaitForExit(10000);
             _operator.Dispose();
         }
@@ -72,12 +84,7 @@ namespace TorleLix.Tests
         public PanelStandInTests(PanelStandIn panel)
         {
             _panel = panel;
-            var settings = AgentSettingsStore.Load();
-            settings.Token = settings.AgentKey = null;
-            settings.ServerBaseUrl = AgentEndpoints.DefaultServerBaseUrl;
-            settings.PollWaitSeconds = 2;
-            settings.Companies.Clear();
-            AgentSettingsStore.Save(settings);
+            PanelStandIn.ResetSettings();
         }
 
         private static async Task Until(Func<Task<bool>> done)
@@ -123,6 +130,32 @@ namespace TorleLix.Tests
                 host.Stop();
                 Assert.Equal(AgentControl.Activities.Revoked, host.State.Snapshot().activityState);
             }
+        }
+    }
+
+    public class AgentLoopWaitTests
+    {
+        [Fact]
+        public async Task WakesMadeDuringAPollEndAtMostTheNextWait()
+        {
+            var logs = Path.Combine(Path.GetTempPath(), "torlelix-wait-" + Guid.NewGuid().ToString("N"));
+            TorriTecLog.Configure(logs);
+            PanelStandIn.ResetSettings();
+            using (var panel = new PanelStandIn())
+            using (var host = new AgentHost())
+            {
+                var code = (string)(await panel.PostAsync("operator/pair-codes", new { companyId = 7, companyName = "Demo" }))["code"];
+                await host.PairAsync(code, CancellationToken.None);
+                host.Start();
+                while (host.State.Snapshot().activityState != AgentControl.Activities.Idle) await Task.Delay(100);
+                for (var i = 0; i < 5; i++) host.State.Wake();
+                panel.Dispose();
+                await Task.Delay(3000);
+                TorriTecLog.Close();
+                host.Stop();
+            }
+            var lines = File.ReadAllLines(Directory.GetFiles(logs)[0]);
+            Assert.Single(lines, line => line.Contains("Server unreachable"));
         }
     }
 }

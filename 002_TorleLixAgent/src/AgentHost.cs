@@ -40,7 +40,7 @@ namespace TorleLix.Agent
             _executor = new CommandExecutor(_state);
             _controlServer = new LocalControlServer(_state, this);
 
-            _state.WakeRequested += delegate { _wake.Release(); };
+            _state.WakeRequested += delegate { if (_wake.CurrentCount == 0) _wake.Release(); };
             _state.SettingsChanged += delegate { RecreateClient(); };
 
             RecreateClient();
@@ -245,7 +245,16 @@ namespace TorleLix.Agent
                     await MaintainAsync(settings, cancellationToken).ConfigureAwait(false);
 
                     _state.SetActivity("متصل؛ در انتظار دستور", "idle");
-                    var batch = await _client.PollCommandsAsync(settings.PollWaitSeconds, cancellationToken).ConfigureAwait(false);
+                    AgentCommandBatch batch;
+                    try
+                    {
+                        batch = await _client.PollCommandsAsync(settings.PollWaitSeconds, cancellationToken).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        // The poll is the loop's wait while paired, so a wake made during it ends with it.
+                        _wake.Wait(0);
+                    }
                     _state.MarkServerContact();
                     _backoff = MinimumBackoff;
 
@@ -490,8 +499,9 @@ namespace TorleLix.Agent
             {
                 // The wake semaphore cuts a wait short. WakeRequested and Stop each release it, so
                 // a pairing, a status-report request or a shutdown takes effect without sitting
-                // out the full delay. A release made while nothing waits stays counted and ends
-                // the next wait at once.
+                // out the full delay. A wake made while nothing waits stays counted and ends
+                // the next wait at once; more wakes before then add nothing, and one made during
+                // a poll ends with the poll, so the backoff and the wait after a 401 run in full.
                 await _wake.WaitAsync(delay, cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)

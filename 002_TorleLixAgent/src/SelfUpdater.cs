@@ -20,7 +20,6 @@ namespace TorleLix.Agent
     {
         public static async Task TryUpdateAsync(SelfUpdatePayload payload, AgentState state, CancellationToken cancellationToken)
         {
-            if (payload == null) return;
             if (!AgentEndpoints.IsTrustedDownload(payload.downloadUrl))
             {
                 TorriTecLog.Warning("Update {Version} refused: {Url} is not a trusted download address", payload.version, payload.downloadUrl);
