@@ -71,6 +71,13 @@ namespace TorleLix.Tests
         }
 
         [Fact]
+        public async Task RestartServiceSaysWhyItCannotWithoutTheWindowsServiceController()
+        {
+            var result = JsonConvert.DeserializeObject<RestartServiceResult>((await Execute(new AgentState(new AgentSettings()), "RestartService")).ResultJson);
+            Assert.False(result.scheduled, result.message);
+        }
+
+        [Fact]
         public void UpdateRetriesAreCountedPerVersionAndVersionsCompareWithoutSuffixes()
         {
             var state = new AgentState(new AgentSettings());
