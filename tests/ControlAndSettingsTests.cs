@@ -12,10 +12,7 @@ namespace TorleLix.Tests
         [Fact]
         public async Task TheControlPipeServesStatusSetServerAndRemoveCompany()
         {
-            var settings = AgentSettingsStore.Load();
-            settings.Token = settings.AgentKey = null;
-            settings.ServerBaseUrl = AgentEndpoints.DefaultServerBaseUrl;
-            settings.Companies.Clear();
+            var settings = PanelStandIn.UnpairedSettings();
             settings.EnsureCompany(41).CompanyName = "Kept";
             settings.EnsureCompany(42).CompanyName = "Removed";
             AgentSettingsStore.Save(settings);

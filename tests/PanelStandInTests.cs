@@ -50,15 +50,15 @@ namespace TorleLix.Tests
             return Path.Combine(root, "stubs", project);
         }
 
-        /// <summary>Unpaired settings that talk to the trusted panel address, with a short poll.</summary>
-        public static void ResetSettings()
+        /// <summary>The stored settings made unpaired, with no business, the trusted panel address and a short poll; not saved.</summary>
+        public static AgentSettings UnpairedSettings()
         {
             var settings = AgentSettingsStore.Load();
             settings.Token = settings.AgentKey = null;
             settings.ServerBaseUrl = AgentEndpoints.DefaultServerBaseUrl;
             settings.PollWaitSeconds = 2;
             settings.Companies.Clear();
-            AgentSettingsStore.Save(settings);
+            return settings;
         }
 
         public async Task<string> PairCodeFor(int companyId)
@@ -93,10 +93,10 @@ namespace TorleLix.Tests
         public PanelStandInTests(PanelStandIn panel)
         {
             _panel = panel;
-            PanelStandIn.ResetSettings();
+            AgentSettingsStore.Save(PanelStandIn.UnpairedSettings());
         }
 
-        private static async Task Until(Func<Task<bool>> done)
+        internal static async Task Until(Func<Task<bool>> done)
         {
             var stopwatch = Stopwatch.StartNew();
             while (!await done())
@@ -255,13 +255,13 @@ namespace TorleLix.Tests
         {
             var logs = Path.Combine(Path.GetTempPath(), "torlelix-wait-" + Guid.NewGuid().ToString("N"));
             TorriTecLog.Configure(logs);
-            PanelStandIn.ResetSettings();
+            AgentSettingsStore.Save(PanelStandIn.UnpairedSettings());
             using (var panel = new PanelStandIn())
             using (var host = new AgentHost())
             {
                 await host.PairAsync(await panel.PairCodeFor(7), CancellationToken.None);
                 host.Start();
-                while (host.State.Snapshot().activityState != AgentControl.Activities.Idle) await Task.Delay(100);
+                await PanelStandInTests.Until(() => Task.FromResult(host.State.Snapshot().activityState == AgentControl.Activities.Idle));
                 for (var i = 0; i < 5; i++) host.State.Wake();
                 panel.Dispose();
                 await Task.Delay(3000);
