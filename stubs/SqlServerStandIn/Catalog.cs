@@ -22,7 +22,7 @@ internal sealed class Catalog
         return JsonSerializer.Deserialize<Catalog>(File.ReadAllText(path));
     }
 
-    /// <summary>The answer to a statement the catalog knows; null (an empty result) for any other.</summary>
+    /// <summary>The answer to a statement the catalog knows or to an aggregate; null (an empty result) for any other.</summary>
     public Result Answer(string sql, Dictionary<string, object> parameters, string server, string database, string login)
     {
         var text = Regex.Replace(sql, @"\s+", " ").Trim();
@@ -62,6 +62,12 @@ internal sealed class Catalog
         if ((match = Regex.Match(text, @"^SELECT name FROM sys\.columns WHERE object_id = OBJECT_ID\((@\w+)\)$")).Success)
         {
             return Rows(Columns(Find(Value(match.Groups[1].Value), null)).Select(x => new object[] { x.name }), ("name", "nvarchar"));
+        }
+        if (text.StartsWith("SELECT COUNT") && !text.Contains("GROUP BY"))
+        {
+            // An aggregate with no GROUP BY gives one row even over no rows, and no object here holds any: counts 0, sums NULL.
+            var aggregates = Regex.Matches(text, @"\b(COUNT_BIG|COUNT|SUM)\((?>[^()]+|\((?<open>)|\)(?<-open>))*(?(open)(?!))\)(?: AS \[(\w+)\])?").ToList();
+            return Rows(new[] { aggregates.Select(x => x.Groups[1].Value == "SUM" ? null : (object)0).ToArray() }, aggregates.Select(x => (x.Groups[2].Value, "int")).ToArray());
         }
         return null;
     }

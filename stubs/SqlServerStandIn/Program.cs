@@ -1,6 +1,7 @@
 // STAND-IN for Microsoft SQL Server (a whole engine that no package here provides). It speaks enough TDS 7.4
 // for the agent's own SQL code to run through System.Data.SqlClient, and it is no data engine: it answers the
-// connection test and the catalog questions from catalog.json, and every other statement with an empty result.
+// connection test and the catalog questions from catalog.json, an aggregate with its one row over no rows, and every
+// other statement with an empty result.
 // Every statement it receives is written to its output with the database and the parameter values.
 //
 //   dotnet SqlServerStandIn.dll --port 14330 --login sa:Secret123 --databases Acc,Acc1402 [--catalog catalog.json]
