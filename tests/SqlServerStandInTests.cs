@@ -186,6 +186,10 @@ namespace TorleLix.Tests
             var select = Assert.Single(await _sql.Statements("AS LogId, * FROM [dbo].[ASA_TorriTecInvoiceLog] WHERE [InternalInvoiceId] IN"));
             Assert.Contains("=101", select);
             Assert.Contains("=102", select);
+
+            // With no payload at all, the newest logs of the sale table are listed.
+            Assert.True((await new AccountingDatabase(_state.Settings.FindCompany(7).Database).ListInvoiceLogsAsync(null)).logTableExists);
+            Assert.EndsWith("@take=500", Assert.Single(await _sql.Statements("FROM [dbo].[ASA_TorriTecInvoiceLog] ORDER BY LogDateTime DESC")));
         }
 
         [Fact]
@@ -235,6 +239,12 @@ namespace TorleLix.Tests
             var catalog = JObject.Parse(File.ReadAllText(Path.Combine(PanelStandIn.StubFolder("SqlServerStandIn"), "catalog.json")));
             Assert.Equal(((string)catalog["objects"][0]["columns"]).Split(';').Length, result.views[0].columnCount);
             Assert.False(result.views[1].exists);
+
+            // The return view is empty and declares its required InvoiceSourceId NULL-able: that is still reported, and the date format still checked.
+            var returns = (await Execute<CheckViewsResult>("CheckViews", new CheckViewsPayload { kinds = { 2 } })).views.Single();
+            Assert.Equal(0, returns.sampledRows);
+            Assert.Contains(returns.findings, x => x.column == "InvoiceSourceId" && x.severity == 1);
+            Assert.Single(await _sql.Statements("CONVERT(nvarchar(50), [InvoiceDate]) FROM [dbo].[ASA_TorriTecInvoiceViewReturn] WHERE"));
         }
 
         [Fact]

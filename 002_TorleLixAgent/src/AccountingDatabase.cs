@@ -680,10 +680,10 @@ internal sealed class AccountingDatabase
         var searching = "جستجو در " + KindTitle(kind);
         progress.Report("select", kind);
         // When exclusion is off, or there is no log table to exclude against, ids come straight
-        // from the view.
+        // from the view. Rows with a NULL InvoiceId are left out, as in the other branch.
         if (!payload.excludeRegistered || !logTableExists)
         {
-            var sql = "SELECT TOP (@take) v.InvoiceId FROM " + view.Quoted + " v WHERE 1 = 1" + range +
+            var sql = "SELECT TOP (@take) v.InvoiceId FROM " + view.Quoted + " v WHERE v.InvoiceId IS NOT NULL" + range +
                       " GROUP BY v.InvoiceId ORDER BY v.InvoiceId " + order;
             return await deadline.RunAsync(searching, timeout => ReadIdsAsync(connection, sql, payload, take, timeout)).ConfigureAwait(false);
         }
@@ -884,6 +884,7 @@ internal sealed class AccountingDatabase
         var result = new ListInvoiceLogsResult();
         // With no payload, the sale table is used.
         var kind = payload?.kind ?? 1;
+        payload = payload ?? new ListInvoiceLogsPayload();
         using (var connection = new SqlConnection(_connectionString))
         {
             await connection.OpenAsync().ConfigureAwait(false);

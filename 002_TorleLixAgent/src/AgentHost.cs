@@ -208,8 +208,9 @@ namespace TorleLix.Agent
                 TorriTecLog.Warning("Login ticket not issued: {Error}", ex.Message);
                 return fallback;
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
             {
+                // A timed-out request surfaces as TaskCanceledException from the HTTP client.
                 TorriTecLog.Warning("Login ticket request failed: {Error}", ex.Message);
                 return fallback;
             }

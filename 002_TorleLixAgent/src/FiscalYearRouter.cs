@@ -265,8 +265,8 @@ namespace TorleLix.Agent
         // An id that does not decode is given rank 0.
         private static void Split(long id, out int rank, out long local)
         {
-            // On success, "local" is set by TryDecode. Otherwise it keeps whatever TryDecode
-            // assigned, and the rank becomes 0.
+            // "local" is set by TryDecode: the decoded local id on success, otherwise the whole
+            // id, and the rank becomes 0.
             if (AccountingSourceIds.TryDecode(id, out int decodedRank, out local))
             {
                 rank = decodedRank;

@@ -766,16 +766,16 @@ namespace TorleLix.Agent
                         report.readable = true;
                         report.sampledRows = Convert.ToInt64(reader["Rows"], CultureInfo.InvariantCulture);
 
-                        // An empty view returns here, before any other finding. The date-format
-                        // check below is still skipped only if readable is false, so it still
-                        // runs.
+                        // An empty view skips the sample findings below, whose sums are NULL over no
+                        // rows. The nullable-definition and date-format checks after the read still
+                        // run, because readable is true.
                         if (report.sampledRows == 0)
                         {
                             report.findings.Add(Warning(
                                 null,
                                 "View خالی است",
                                 "این View هیچ ردیفی برنگرداند؛ اگر باید صورتحساب داشته باشید، شرط‌های داخل View را بررسی کنید."));
-                            return;
+                            goto AfterSample;
                         }
 
                         if (hasRowKey)
@@ -882,8 +882,9 @@ namespace TorleLix.Agent
                     "اجرای SELECT روی این View خطا داد: " + ex.Message));
             }
 
-            // This runs even after a failed read. In that case no ReportEmpty call has run, so the
-            // examples list is empty and the method returns at once.
+            // This runs even after a failed read or an empty view. In those cases no ReportEmpty
+            // call has run, so the examples list is empty and the method returns at once.
+            AfterSample:
             await AddExamplesAsync(connection, sampleSql, actual, examples).ConfigureAwait(false);
 
             // A nullable definition is reported even when the sample query failed or returned no
