@@ -201,9 +201,9 @@ internal sealed class AccountingDatabase
     {
         switch (kind)
         {
-            case 2:
+            case AccountingInvoiceKinds.Return:
                 return "TorriTecInvoiceReturnLog";
-            case 3:
+            case AccountingInvoiceKinds.Export:
                 return "TorriTecInvoiceExportLog";
             default:
                 return "TorriTecInvoiceLog";
@@ -217,9 +217,9 @@ internal sealed class AccountingDatabase
     {
         switch (kind)
         {
-            case 2:
+            case AccountingInvoiceKinds.Return:
                 return "TorriTecInvoiceViewReturn";
-            case 3:
+            case AccountingInvoiceKinds.Export:
                 return "TorriTecInvoiceViewExport";
             default:
                 return "TorriTecInvoiceView";
@@ -305,7 +305,7 @@ internal sealed class AccountingDatabase
                 if (string.IsNullOrWhiteSpace(definition))
                 {
                     item.exists = false;
-                    item.message = scriptType == 1 && target.Ambiguous != null
+                    item.message = scriptType == AccountingScriptTypes.View && target.Ambiguous != null
                         ? objects.ViewMessage(ViewKind(target.Key))
                         : "شیء موردنیاز (" + target.Display + ") در پایگاه داده وجود ندارد.";
                     continue;
@@ -315,7 +315,7 @@ internal sealed class AccountingDatabase
                 // A blank expected hash never matches. Hex digits are compared ignoring case.
                 item.scriptMatches = !string.IsNullOrWhiteSpace(expected.sha256) &&
                     string.Equals(item.localSha256, expected.sha256, StringComparison.OrdinalIgnoreCase);
-                if (scriptType == 1 && expected.expectedColumns != null && expected.expectedColumns.Count > 0)
+                if (scriptType == AccountingScriptTypes.View && expected.expectedColumns != null && expected.expectedColumns.Count > 0)
                 {
                     var actualColumns = await GetColumnsAsync(connection, target.Quoted).ConfigureAwait(false);
                     item.missingColumns = expected.expectedColumns.Where(x => !actualColumns.Contains(x)).ToList();
@@ -349,13 +349,13 @@ internal sealed class AccountingDatabase
     {
         if (AccountingObjectNames.AreSameObject(key, "TorriTecInvoiceViewReturn"))
         {
-            return 2;
+            return AccountingInvoiceKinds.Return;
         }
         if (AccountingObjectNames.AreSameObject(key, "TorriTecInvoiceViewExport"))
         {
-            return 3;
+            return AccountingInvoiceKinds.Export;
         }
-        return 1;
+        return AccountingInvoiceKinds.Sale;
     }
 
     private static void RequireProgramSchema(ContractObjects objects)
@@ -363,7 +363,7 @@ internal sealed class AccountingDatabase
         if (!objects.Schemas.Contains(objects.ProgramSchema, StringComparer.OrdinalIgnoreCase))
         {
             throw new CommandException(
-                "DATABASE_OBJECT_MISSING",
+                AgentErrorCodes.DatabaseObjectMissing,
                 "Schema «" + objects.ProgramSchema + "» در پایگاه داده حسابداری نیست یا این کاربر به آن دسترسی ندارد؛ آن را بسازید یا در «تنظیمات اتصال» Schema برنامه را تغییر دهید.");
         }
     }
@@ -422,7 +422,7 @@ internal sealed class AccountingDatabase
         AccountingScriptTools.ValidateScript(scriptType, payload.viewName, payload.sqlScript);
         // Log table scripts are refused even when they validate, because those tables are only
         // created through FixedLogTablesSql.
-        if (scriptType == 2)
+        if (scriptType == AccountingScriptTypes.LogTable)
         {
             throw new InvalidOperationException("جدول\u200Cهای لاگ فقط با ساختار ثابت برنامه ایجاد می\u200Cشوند.");
         }
@@ -433,9 +433,9 @@ internal sealed class AccountingDatabase
             var objects = await ContractObjects.ReadAsync(connection, _objects).ConfigureAwait(false);
             var target = objects.Name(payload.viewName);
 
-            if (scriptType == 1 && target.Ambiguous != null)
+            if (scriptType == AccountingScriptTypes.View && target.Ambiguous != null)
             {
-                throw new CommandException("DATABASE_OBJECT_MISSING", objects.ViewMessage(ViewKind(target.Key)));
+                throw new CommandException(AgentErrorCodes.DatabaseObjectMissing, objects.ViewMessage(ViewKind(target.Key)));
             }
 
             if (!target.Exists && !objects.Schemas.Contains(target.Schema, StringComparer.OrdinalIgnoreCase))
@@ -452,14 +452,14 @@ internal sealed class AccountingDatabase
 
             // An object whose definition cannot be read is treated as new and gets CREATE.
             var existedBefore = !string.IsNullOrWhiteSpace(definitionBeforeAlter);
-            var body = scriptType == 1
+            var body = scriptType == AccountingScriptTypes.View
                 ? AccountingScriptTools.ExtractViewBody(payload.sqlScript, payload.viewName)
                 : AccountingScriptTools.ExtractProcedureBody(payload.sqlScript, payload.viewName);
             // The header is rebuilt from the resolved target, so the name written in the script is
             // replaced. Example: an existing view becomes "ALTER VIEW " + target.Quoted + " " +
             // the rewritten body.
             var rewritten = (existedBefore ? "ALTER " : "CREATE ") +
-                (scriptType == 1 ? "VIEW " : "PROCEDURE ") +
+                (scriptType == AccountingScriptTypes.View ? "VIEW " : "PROCEDURE ") +
                 target.Quoted + " " + objects.Rewrite(body);
             // Batches run without a transaction, so when one fails the earlier batches stay
             // applied. batchNumber is 1-based for the error message.
@@ -487,7 +487,7 @@ internal sealed class AccountingDatabase
             var localHash = AccountingScriptTools.ComputeCanonicalHash(objects.Canonical(definitionAfterApply), scriptType);
 
             var missingColumns = new List<string>();
-            if (scriptType == 1)
+            if (scriptType == AccountingScriptTypes.View)
             {
                 var actualColumns = await GetColumnsAsync(connection, target.Quoted).ConfigureAwait(false);
                 missingColumns = AccountingScriptTools.ExpectedColumns(scriptType, target.Key)
@@ -520,7 +520,7 @@ internal sealed class AccountingDatabase
         if (!IsAllowedUpdateProcedure(procedureName))
         {
             throw new CommandException(
-                "SCRIPT_REJECTED",
+                AgentErrorCodes.ScriptRejected,
                 "این برنامه فقط Procedure به\u200Cروزرسانی معتمد نمونه (MELVIRIAUpdateData، یا نام قدیمی آن TorriTecUpdateData) را اجرا می\u200Cکند.");
         }
 
@@ -585,8 +585,8 @@ internal sealed class AccountingDatabase
         // Distinct prevents querying a kind twice, and kinds other than 1, 2 and 3 are ignored.
         var kinds = payload.kinds != null && payload.kinds.Count > 0
             ? payload.kinds
-            : new List<byte> { 1, 2 };
-        progress.Report("connect");
+            : new List<byte> { AccountingInvoiceKinds.Sale, AccountingInvoiceKinds.Return };
+        progress.Report(AgentCommandSteps.Connect);
         using (var connection = new SqlConnection(_connectionString))
         {
             await connection.OpenAsync().ConfigureAwait(false);
@@ -595,13 +595,13 @@ internal sealed class AccountingDatabase
             {
                 switch (kind)
                 {
-                    case 1:
+                    case AccountingInvoiceKinds.Sale:
                         result.sale = await QueryKindAsync<SaleInvoiceViewRow>(connection, objects, kind, payload, deadline, progress).ConfigureAwait(false);
                         break;
-                    case 2:
+                    case AccountingInvoiceKinds.Return:
                         result.returns = await QueryKindAsync<ReturnInvoiceViewRow>(connection, objects, kind, payload, deadline, progress).ConfigureAwait(false);
                         break;
-                    case 3:
+                    case AccountingInvoiceKinds.Export:
                         result.exports = await QueryKindAsync<ExportInvoiceViewRow>(connection, objects, kind, payload, deadline, progress).ConfigureAwait(false);
                         break;
                 }
@@ -619,7 +619,7 @@ internal sealed class AccountingDatabase
         var log = objects.Name(LogTableName(kind));
         if (view.Ambiguous != null)
         {
-            throw new CommandException("DATABASE_OBJECT_MISSING", objects.ViewMessage(kind));
+            throw new CommandException(AgentErrorCodes.DatabaseObjectMissing, objects.ViewMessage(kind));
         }
         page.viewExists = view.Exists;
         page.logTableExists = log.Exists;
@@ -661,7 +661,7 @@ internal sealed class AccountingDatabase
         // Progress is reported before each chunk and once more at the end with the full count.
         foreach (var chunk in Chunk(ids, MaxIdsPerQuery))
         {
-            progress.Report("rows", kind, read, ids.Count);
+            progress.Report(AgentCommandSteps.Rows, kind, read, ids.Count);
             page.rows.AddRange(await deadline.RunAsync(reading, timeout => ReadRowsAsync<TRow>(connection, view.Quoted, "InvoiceId", chunk, timeout)).ConfigureAwait(false));
             if (page.logTableExists)
             {
@@ -669,7 +669,7 @@ internal sealed class AccountingDatabase
             }
             read += chunk.Count;
         }
-        progress.Report("rows", kind, read, ids.Count);
+        progress.Report(AgentCommandSteps.Rows, kind, read, ids.Count);
         return page;
     }
 
@@ -678,7 +678,7 @@ internal sealed class AccountingDatabase
         var range = RangeFilter(payload);
         var order = payload.newestFirst ? "DESC" : "ASC";
         var searching = "جستجو در " + KindTitle(kind);
-        progress.Report("select", kind);
+        progress.Report(AgentCommandSteps.Select, kind);
         // When exclusion is off, or there is no log table to exclude against, ids come straight
         // from the view. Rows with a NULL InvoiceId are left out, as in the other branch.
         if (!payload.excludeRegistered || !logTableExists)
@@ -695,7 +695,7 @@ internal sealed class AccountingDatabase
         var resetFilter = columns.Message
             ? " AND (l.Message IS NULL OR l.Message NOT LIKE N'[[]بازخوانی مگاپی]%')"
             : string.Empty;
-        var perSale = kind == 2 && columns.InvoiceSourceId;
+        var perSale = kind == AccountingInvoiceKinds.Return && columns.InvoiceSourceId;
         // The three temp tables are created in their own top-level batch so they live for the
         // whole session. Every later step must run on this same connection or the tables are not
         // visible. Leftover copies are dropped first so CREATE never fails on a name the session
@@ -722,7 +722,7 @@ internal sealed class AccountingDatabase
             : "INSERT INTO #melviria_ids (InvoiceId) SELECT v.InvoiceId FROM " + view.Quoted + " v WHERE v.InvoiceId IS NOT NULL" + range + " GROUP BY v.InvoiceId;";
         await deadline.RunAsync(searching, timeout => ExecuteRangeAsync(connection, collect, payload, timeout)).ConfigureAwait(false);
 
-        progress.Report("registered", kind);
+        progress.Report(AgentCommandSteps.Registered, kind);
         // آخرین وضعیت هر صورتحساب از خود جدول لاگ
         var logId = "l.[" + LogIdColumn(log.Name) + "]";
         // For return invoices with a source column, an invoice counts as registered only when
@@ -839,9 +839,9 @@ internal sealed class AccountingDatabase
     {
         switch (kind)
         {
-            case 2:
+            case AccountingInvoiceKinds.Return:
                 return "نمای برگشت از فروش";
-            case 3:
+            case AccountingInvoiceKinds.Export:
                 return "نمای صادرات";
             default:
                 return "نمای فروش";
@@ -883,7 +883,7 @@ internal sealed class AccountingDatabase
     {
         var result = new ListInvoiceLogsResult();
         // With no payload, the sale table is used.
-        var kind = payload?.kind ?? 1;
+        var kind = payload?.kind ?? AccountingInvoiceKinds.Sale;
         payload = payload ?? new ListInvoiceLogsPayload();
         using (var connection = new SqlConnection(_connectionString))
         {
@@ -939,7 +939,7 @@ internal sealed class AccountingDatabase
             return result;
         }
         var kind = payload.kind;
-        var isReturn = kind == 2;
+        var isReturn = kind == AccountingInvoiceKinds.Return;
         using (var connection = new SqlConnection(_connectionString))
         {
             await connection.OpenAsync().ConfigureAwait(false);
@@ -1158,7 +1158,7 @@ internal sealed class AccountingDatabase
             // transaction.
             using (var transaction = dryRun ? null : connection.BeginTransaction())
             {
-                foreach (var kind in new byte[] { 1, 2, 3 })
+                foreach (var kind in new[] { AccountingInvoiceKinds.Sale, AccountingInvoiceKinds.Return, AccountingInvoiceKinds.Export })
                 {
                     var table = objects.Name(LogTableName(kind));
                     var cleared = new ClearedInvoiceLogTable { kind = kind, table = table.Display, exists = table.Exists };
@@ -1208,14 +1208,14 @@ internal sealed class AccountingDatabase
     {
         // This runs before any query is sent.
         AccountingScriptTools.EnsureExpectedObjectName(target.Key, scriptType);
-        var objectKind = scriptType == 1
+        var objectKind = scriptType == AccountingScriptTypes.View
             ? "V"
-            : scriptType == 2
+            : scriptType == AccountingScriptTypes.LogTable
                 ? "U"
                 : "P";
         // For tables, the "definition" is the quoted name itself, since tables have no
         // OBJECT_DEFINITION; the hash then covers only the name.
-        var sql = scriptType == 2
+        var sql = scriptType == AccountingScriptTypes.LogTable
             ? "SELECT CASE WHEN OBJECT_ID(@objectName, N'U') IS NULL THEN NULL ELSE @objectName END"
             : "SELECT OBJECT_DEFINITION(OBJECT_ID(@objectName, @objectKind))";
         using (var command = new SqlCommand(sql, connection))
@@ -1488,7 +1488,7 @@ internal sealed class AccountingDatabase
         private CommandException Expired(string what)
         {
             return new CommandException(
-                "QUERY_TIMEOUT",
+                AgentErrorCodes.QueryTimeout,
                 what + " در پایگاه داده حسابداری بیش از " + PersianDigits(_limitSeconds.Value) +
                 " ثانیه طول کشید و متوقف شد. بازه زمانی را کوچک\u200Cتر کنید؛ اگر باز هم کند بود، با پشتیبانی تماس بگیرید.");
         }

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using TorleLix.Core;
 using TorriTec.AccountingSync.Contracts;
 using TorriTec.Observability;
 
@@ -36,7 +37,7 @@ namespace TorleLix.Agent
 
         public AgentHost()
         {
-            _state = new AgentState(TorleLix.Core.AgentSettingsStore.Load());
+            _state = new AgentState(AgentSettingsStore.Load());
             _executor = new CommandExecutor(_state);
             _controlServer = new LocalControlServer(_state, this);
 
@@ -119,8 +120,8 @@ namespace TorleLix.Agent
             }
         }
 
-        internal static TorleLix.Core.AgentSettings ApplyPairing(
-            TorleLix.Core.AgentSettings settings, AgentPairResponse response, DateTime pairedAtUtc)
+        internal static AgentSettings ApplyPairing(
+            AgentSettings settings, AgentPairResponse response, DateTime pairedAtUtc)
         {
             // The "N" format writes the key as 32 hex digits with no hyphens.
             settings.AgentKey = response.agentKey.ToString("N");
@@ -159,7 +160,7 @@ namespace TorleLix.Agent
             _state.MarkServerFailure("برنامه از معتمد آسا جدا شد؛ برای اتصال دوباره کد اتصال جدید بگیرید.");
         }
 
-        public async Task<TestConnectionResult> TestConnectionAsync(int companyId, TorleLix.Core.DatabaseConnectionSettings candidate)
+        public async Task<TestConnectionResult> TestConnectionAsync(int companyId, DatabaseConnectionSettings candidate)
         {
             var connection = candidate ?? _state.Settings.FindCompany(companyId)?.Database;
             if (connection == null || !connection.IsConfigured)
@@ -179,7 +180,7 @@ namespace TorleLix.Agent
         // On Windows authentication the check runs as the service account, not as the admin
         // at the tray. Saying so turns "cannot connect" into an actionable error instead of a
         // mystery: the account that fails is visible where the operator can act on it.
-        private string ExplainServiceAccount(TorleLix.Core.DatabaseConnectionSettings connection, TestConnectionResult result)
+        private string ExplainServiceAccount(DatabaseConnectionSettings connection, TestConnectionResult result)
         {
             // The service-account note is added only to failed Windows-authentication checks.
             // Every other result keeps its message as it is.
@@ -216,7 +217,7 @@ namespace TorleLix.Agent
             }
         }
 
-        internal static string PlainPanelUrl(TorleLix.Core.AgentSettings settings)
+        internal static string PlainPanelUrl(AgentSettings settings)
         {
             return settings.PanelBaseUrl.TrimEnd('/') + "/apps/accounting-sync/invoices";
         }
@@ -238,14 +239,14 @@ namespace TorleLix.Agent
                     var settings = _state.Settings;
                     if (!settings.IsPaired)
                     {
-                        _state.SetActivity("در انتظار اتصال به معتمد آسا", "unpaired");
+                        _state.SetActivity("در انتظار اتصال به معتمد آسا", AgentControl.Activities.Unpaired);
                         await WaitAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
                         continue;
                     }
 
                     await MaintainAsync(settings, cancellationToken).ConfigureAwait(false);
 
-                    _state.SetActivity("متصل؛ در انتظار دستور", "idle");
+                    _state.SetActivity("متصل؛ در انتظار دستور", AgentControl.Activities.Idle);
                     AgentCommandBatch batch;
                     try
                     {
@@ -272,7 +273,7 @@ namespace TorleLix.Agent
                 catch (ServerApiException ex) when (ex.IsUnauthorized)
                 {
                     _state.MarkAccessRevoked("دسترسی این برنامه از پنل معتمد آسا قطع شده است؛ از پنل کد اتصال جدید بگیرید و «اتصال با کد…» را بزنید.");
-                    _state.SetActivity("دسترسی باطل شده", "revoked");
+                    _state.SetActivity("دسترسی باطل شده", AgentControl.Activities.Revoked);
                     TorriTecLog.Warning("Server rejected the agent token: {Message}", ex.Message);
                     await WaitAsync(TimeSpan.FromMinutes(2), cancellationToken).ConfigureAwait(false);
                 }
@@ -280,7 +281,7 @@ namespace TorleLix.Agent
                 {
                     var message = ex is TaskCanceledException ? "پاسخی از سرور دریافت نشد (timeout)." : ex.Message;
                     _state.MarkServerFailure(message);
-                    _state.SetActivity("در تلاش برای اتصال به سرور", "connecting");
+                    _state.SetActivity("در تلاش برای اتصال به سرور", AgentControl.Activities.Connecting);
                     TorriTecLog.Warning("Server unreachable, retrying in {Backoff}: {Message}", _backoff, message);
                     await WaitAsync(_backoff, cancellationToken).ConfigureAwait(false);
                     // Doubling caps at MaximumBackoff: 5 s, 10 s, 20 s, 40 s, 80 s, 160 s, then
@@ -298,7 +299,7 @@ namespace TorleLix.Agent
         }
 
         // Between commands: profile (configuration lifeline), connection checks and health report.
-        private async Task MaintainAsync(TorleLix.Core.AgentSettings settings, CancellationToken cancellationToken)
+        private async Task MaintainAsync(AgentSettings settings, CancellationToken cancellationToken)
         {
             var now = DateTime.UtcNow;
 
@@ -368,7 +369,7 @@ namespace TorleLix.Agent
                     else
                     {
                         TorriTecLog.Error(ex, "Self-update to {Version} failed {Attempts} times; waiting for the server to offer it again",
-                            pendingUpdate.version, 4);
+                            pendingUpdate.version, AgentState.MaxUpdateRetries + 1);
                     }
                 }
             }
@@ -428,7 +429,7 @@ namespace TorleLix.Agent
 
         private async Task ExecuteAndReportAsync(AgentCommandEnvelope command, CancellationToken cancellationToken)
         {
-            _state.SetActivity(Describe(command.commandType), "working");
+            _state.SetActivity(Describe(command.commandType), AgentControl.Activities.Working);
 
             using (CorrelationContext.Begin(command.correlationId, null, "AgentCommand"))
             {
@@ -438,7 +439,7 @@ namespace TorleLix.Agent
                 // carry a result.
                 if (outcome.Success && outcome.ResultJson != null)
                 {
-                    progress.Report("send", bytes: Encoding.UTF8.GetByteCount(outcome.ResultJson));
+                    progress.Report(AgentCommandSteps.Send, bytes: Encoding.UTF8.GetByteCount(outcome.ResultJson));
                 }
                 // The flush waits at most ProgressFlushWait, so pending progress goes out before
                 // the result without holding up completion for long.

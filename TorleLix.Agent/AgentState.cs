@@ -22,7 +22,7 @@ namespace TorleLix.Agent
         public const int MaxUpdateRetries = 3;
 
         public string CurrentActivity { get; private set; } = "در حال راه‌اندازی";
-        public string ActivityState { get; private set; } = "starting";
+        public string ActivityState { get; private set; } = AgentControl.Activities.Starting;
 
         private readonly System.Collections.Concurrent.ConcurrentDictionary<int, DatabaseObjectSettings> _databaseObjects =
             new System.Collections.Concurrent.ConcurrentDictionary<int, DatabaseObjectSettings>();
@@ -153,7 +153,7 @@ namespace TorleLix.Agent
                         databaseName = x.Database,
                         dateFrom = x.DateFrom,
                         dateToExclusive = x.DateToExclusive,
-                        connectionStatus = check == null ? (byte)0 : (check.Ok ? (byte)1 : (byte)2),
+                        connectionStatus = check == null ? AgentConnectionStatuses.Unknown : (check.Ok ? AgentConnectionStatuses.Ok : AgentConnectionStatuses.Failed),
                         connectionMessage = check?.Message,
                         connectionCheckedAtUtc = check?.CheckedAtUtc
                     };
@@ -365,7 +365,7 @@ namespace TorleLix.Agent
                     databaseName = company.Database.Database,
                     databaseAuthMode = company.Database.AuthMode,
                     databaseUsername = company.Database.Username,
-                    connectionStatus = check == null ? (byte)0 : (check.Ok ? (byte)1 : (byte)2),
+                    connectionStatus = check == null ? AgentConnectionStatuses.Unknown : (check.Ok ? AgentConnectionStatuses.Ok : AgentConnectionStatuses.Failed),
                     connectionMessage = check?.Message,
                     connectionCheckedAtUtc = check?.CheckedAtUtc,
                     fiscalYearDatabases = this.DescribeFiscalYearDatabases(company)

@@ -49,17 +49,17 @@ namespace TorleLix.Agent
             {
                 // Any SqlException becomes DATABASE_UNAVAILABLE, including ones raised by a query
                 // rather than by connecting.
-                return new CommandOutcome { Success = false, ErrorCode = "DATABASE_UNAVAILABLE", ErrorMessage = AccountingDatabase.DescribeSqlError(sql), DurationMs = stopwatch.ElapsedMilliseconds };
+                return new CommandOutcome { Success = false, ErrorCode = AgentErrorCodes.DatabaseUnavailable, ErrorMessage = AccountingDatabase.DescribeSqlError(sql), DurationMs = stopwatch.ElapsedMilliseconds };
             }
             catch (OperationCanceledException)
             {
                 // Catches TaskCanceledException too, so a cancelled HTTP call inside a command is
                 // reported as CANCELLED.
-                return new CommandOutcome { Success = false, ErrorCode = "CANCELLED", ErrorMessage = "اجرای دستور لغو شد.", DurationMs = stopwatch.ElapsedMilliseconds };
+                return new CommandOutcome { Success = false, ErrorCode = AgentErrorCodes.Cancelled, ErrorMessage = "اجرای دستور لغو شد.", DurationMs = stopwatch.ElapsedMilliseconds };
             }
             catch (Exception exception)
             {
-                return new CommandOutcome { Success = false, ErrorCode = "UNEXPECTED", ErrorMessage = Describe(exception), DurationMs = stopwatch.ElapsedMilliseconds };
+                return new CommandOutcome { Success = false, ErrorCode = AgentErrorCodes.Unexpected, ErrorMessage = Describe(exception), DurationMs = stopwatch.ElapsedMilliseconds };
             }
         }
 
@@ -106,14 +106,14 @@ namespace TorleLix.Agent
                     // only that type is mapped to SCRIPT_REJECTED, and other failures still reach
                     // the outer handlers.
                     try { return await Database(command, payload.fiscalYear).ApplyScriptAsync(payload).ConfigureAwait(false); }
-                    catch (InvalidOperationException unsafeScript) { throw new CommandException("SCRIPT_REJECTED", unsafeScript.Message); }
+                    catch (InvalidOperationException unsafeScript) { throw new CommandException(AgentErrorCodes.ScriptRejected, unsafeScript.Message); }
                 }
 
                 case "RunProcedure":
                 {
                     var payload = Payload<RunProcedurePayload>(command);
                     try { return await Database(command, payload.fiscalYear).RunProcedureAsync(payload).ConfigureAwait(false); }
-                    catch (InvalidOperationException sourceMissing) { throw new CommandException("DATABASE_OBJECT_MISSING", sourceMissing.Message); }
+                    catch (InvalidOperationException sourceMissing) { throw new CommandException(AgentErrorCodes.DatabaseObjectMissing, sourceMissing.Message); }
                 }
 
                 case "ReadInvoiceRows":
@@ -150,7 +150,7 @@ namespace TorleLix.Agent
                             ? await FiscalYearRouter.WriteLogsAsync(company, payload, (target, part) => new AccountingDatabase(target.Connection, Objects(command)).WriteInvoiceLogsAsync(part)).ConfigureAwait(false)
                             : await new AccountingDatabase(company.Main.Connection, Objects(command)).WriteInvoiceLogsAsync(payload).ConfigureAwait(false);
                     }
-                    catch (InvalidOperationException missing) { throw new CommandException("DATABASE_OBJECT_MISSING", missing.Message); }
+                    catch (InvalidOperationException missing) { throw new CommandException(AgentErrorCodes.DatabaseObjectMissing, missing.Message); }
 
                 case "UpdateInvoiceLogs":
                     try
@@ -161,7 +161,7 @@ namespace TorleLix.Agent
                             ? await FiscalYearRouter.UpdateLogsAsync(company, payload, (target, part) => new AccountingDatabase(target.Connection, Objects(command)).UpdateInvoiceLogsAsync(part)).ConfigureAwait(false)
                             : await new AccountingDatabase(company.Main.Connection, Objects(command)).UpdateInvoiceLogsAsync(payload).ConfigureAwait(false);
                     }
-                    catch (InvalidOperationException missing) { throw new CommandException("DATABASE_OBJECT_MISSING", missing.Message); }
+                    catch (InvalidOperationException missing) { throw new CommandException(AgentErrorCodes.DatabaseObjectMissing, missing.Message); }
 
                 case "ListInvoiceLogs":
                 {
@@ -212,7 +212,7 @@ namespace TorleLix.Agent
                     return RemoteOperations.RestartService(Payload<RestartServicePayload>(command));
 
                 default:
-                    throw new CommandException("UNSUPPORTED_COMMAND", "این نسخه از برنامه اتصال دستور «" + command.commandType + "» را نمی‌شناسد؛ برنامه را به‌روزرسانی کنید.");
+                    throw new CommandException(AgentErrorCodes.UnsupportedCommand, "این نسخه از برنامه اتصال دستور «" + command.commandType + "» را نمی‌شناسد؛ برنامه را به‌روزرسانی کنید.");
             }
         }
 
@@ -222,7 +222,7 @@ namespace TorleLix.Agent
             // configured yet must still be able to receive its first connection.
             if (!command.companyId.HasValue)
             {
-                throw new CommandException("INVALID_PAYLOAD", "شناسه کسب‌وکار در دستور وجود ندارد.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "شناسه کسب‌وکار در دستور وجود ندارد.");
             }
 
             var payload = Payload<UpdateConnectionPayload>(command);
@@ -233,13 +233,13 @@ namespace TorleLix.Agent
             {
                 Server = payload.databaseServer,
                 Database = payload.databaseName,
-                AuthMode = payload.databaseAuthMode == 2 ? (byte)2 : (byte)1,
+                AuthMode = payload.databaseAuthMode == AgentDatabaseAuthModes.Windows ? AgentDatabaseAuthModes.Windows : AgentDatabaseAuthModes.SqlServer,
                 Username = payload.databaseUsername,
                 Password = payload.keepPassword ? company.Database.Password : payload.databasePassword
             };
             if (!candidate.IsConfigured)
             {
-                throw new CommandException("INVALID_PAYLOAD", "نام سرور، پایگاه داده و حساب اتصال کامل نیست.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "نام سرور، پایگاه داده و حساب اتصال کامل نیست.");
             }
 
             // The candidate is tested before anything is saved; settings that fail the test are
@@ -275,7 +275,7 @@ namespace TorleLix.Agent
             // The year is validated first, so even a removal of an invalid year is rejected.
             if (!AccountingSourceIds.IsValidFiscalYear(payload.fiscalYear))
             {
-                throw new CommandException("INVALID_PAYLOAD", "سال مالی " + payload.fiscalYear + " معتبر نیست.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "سال مالی " + payload.fiscalYear + " معتبر نیست.");
             }
 
             if (payload.remove)
@@ -298,21 +298,21 @@ namespace TorleLix.Agent
             // Trimmed before the length and duplicate checks, so spaces around the name never
             // count. 128 is the SQL Server identifier limit.
             var database = payload.databaseName?.Trim();
-            if (string.IsNullOrWhiteSpace(database) || database.Length > 128)
+            if (string.IsNullOrWhiteSpace(database) || database.Length > DatabaseObjectNaming.MaxIdentifierLength)
             {
-                throw new CommandException("INVALID_PAYLOAD", "نام پایگاه داده سال مالی را وارد کنید (حداکثر ۱۲۸ نویسه).");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "نام پایگاه داده سال مالی را وارد کنید (حداکثر ۱۲۸ نویسه).");
             }
             // The range is half-open: dateFrom included, dateToExclusive not, so it must be
             // strictly later.
             if (payload.dateToExclusive <= payload.dateFrom)
             {
-                throw new CommandException("INVALID_PAYLOAD", "بازه تاریخ سال مالی معتبر نیست.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "بازه تاریخ سال مالی معتبر نیست.");
             }
             // A year living in the main database needs no entry; pointing a year at the main
             // database is rejected.
             if (CompanyDatabases.SameDatabase(database, company.Database.Database))
             {
-                throw new CommandException("INVALID_PAYLOAD", "«" + database + "» پایگاه داده اصلی همین اتصال است؛ سال‌هایی که در پایگاه داده اصلی هستند نیازی به تعریف جداگانه ندارند.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "«" + database + "» پایگاه داده اصلی همین اتصال است؛ سال‌هایی که در پایگاه داده اصلی هستند نیازی به تعریف جداگانه ندارند.");
             }
             // One database serves only one year. The entry for the same year is skipped so an
             // existing year can be re-saved with its own database.
@@ -320,7 +320,7 @@ namespace TorleLix.Agent
                 .FirstOrDefault(x => x != null && x.FiscalYear != payload.fiscalYear && CompanyDatabases.SameDatabase(x.Database, database));
             if (holder != null)
             {
-                throw new CommandException("INVALID_PAYLOAD", "«" + database + "» پیش از این برای سال " + FiscalYearRouter.PersianDigits(holder.FiscalYear) + " تعریف شده است؛ هر پایگاه داده فقط برای یک سال مالی تعریف می‌شود.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "«" + database + "» پیش از این برای سال " + FiscalYearRouter.PersianDigits(holder.FiscalYear) + " تعریف شده است؛ هر پایگاه داده فقط برای یک سال مالی تعریف می‌شود.");
             }
 
             // Only the database name changes; server and credentials come from the main
@@ -388,7 +388,7 @@ namespace TorleLix.Agent
         {
             if (!command.companyId.HasValue)
             {
-                throw new CommandException("INVALID_PAYLOAD", "شناسه کسب‌وکار در دستور وجود ندارد.");
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "شناسه کسب‌وکار در دستور وجود ندارد.");
             }
 
             var company = _state.Settings.FindCompany(command.companyId.Value);
@@ -396,7 +396,7 @@ namespace TorleLix.Agent
             // missing one.
             if (company == null || !company.Database.IsConfigured)
             {
-                throw new CommandException("COMPANY_NOT_CONFIGURED", "اتصال به پایگاه داده حسابداری این کسب‌وکار روی سرور تنظیم نشده است. از برنامه ASA TSP Sync کنار ساعت یا از تنظیمات پنل، اتصال را وارد کنید.");
+                throw new CommandException(AgentErrorCodes.CompanyNotConfigured, "اتصال به پایگاه داده حسابداری این کسب‌وکار روی سرور تنظیم نشده است. از برنامه ASA TSP Sync کنار ساعت یا از تنظیمات پنل، اتصال را وارد کنید.");
             }
 
             return company;
@@ -419,7 +419,7 @@ namespace TorleLix.Agent
             }
             catch (JsonException malformed)
             {
-                throw new CommandException("INVALID_PAYLOAD", "محتوای دستور قابل خواندن نیست: " + malformed.Message);
+                throw new CommandException(AgentErrorCodes.InvalidPayload, "محتوای دستور قابل خواندن نیست: " + malformed.Message);
             }
         }
 

@@ -60,7 +60,7 @@ namespace TorleLix.Agent
             // A null year means the main database. A year that is not configured throws.
             if (fiscalYear == null) return Main;
             var year = Years.FirstOrDefault(delegate(DatabaseTarget x) { return x.FiscalYear == fiscalYear.Value; });
-            if (year == null) throw new CommandException("INVALID_PAYLOAD", FiscalYearRouter.UnknownYearMessage(fiscalYear.Value));
+            if (year == null) throw new CommandException(AgentErrorCodes.InvalidPayload, FiscalYearRouter.UnknownYearMessage(fiscalYear.Value));
             return year;
         }
 

@@ -27,7 +27,7 @@ namespace TorleLix.Agent
             "TorriTecUpdateData"
         };
 
-        private static readonly byte[] ViewKinds = { 1, 2, 3 };
+        private static readonly byte[] ViewKinds = { AccountingInvoiceKinds.Sale, AccountingInvoiceKinds.Return, AccountingInvoiceKinds.Export };
 
         private readonly Dictionary<string, ContractObject> _byKey = new Dictionary<string, ContractObject>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<byte, List<DatabaseObjectRef>> _viewsFound = new Dictionary<byte, List<DatabaseObjectRef>>();

@@ -516,7 +516,7 @@ namespace TorleLix.Agent
             {
                 // Decoded only to put the fiscal year into the error message.
                 AccountingSourceIds.TryDecode(id, out int fiscalYear, out long _);
-                throw new CommandException("INVALID_PAYLOAD", UnknownYearMessage(fiscalYear));
+                throw new CommandException(AgentErrorCodes.InvalidPayload, UnknownYearMessage(fiscalYear));
             }
             return target;
         }
@@ -555,7 +555,7 @@ namespace TorleLix.Agent
             }
             catch (SqlException ex) when (!target.IsMain)
             {
-                throw new CommandException("DATABASE_UNAVAILABLE",
+                throw new CommandException(AgentErrorCodes.DatabaseUnavailable,
                     target.Title + ": " + AccountingDatabase.DescribeSqlError(ex));
             }
             catch (InvalidOperationException ex) when (!target.IsMain)
@@ -577,7 +577,7 @@ namespace TorleLix.Agent
             double left = timeoutSeconds.Value - clock.Elapsed.TotalSeconds;
             // Throws instead of starting a query that would have no time left to run.
             if (left <= 0)
-                throw new CommandException("QUERY_TIMEOUT",
+                throw new CommandException(AgentErrorCodes.QueryTimeout,
                     "خواندن پایگاه داده‌های سال‌های مالی بیش از " + PersianDigits(timeoutSeconds.Value)
                     + " ثانیه طول کشید و متوقف شد. بازه زمانی را کوچک‌تر کنید؛ اگر باز هم کند بود، با پشتیبانی تماس بگیرید.");
 

@@ -19,7 +19,7 @@ namespace TorleLix.Agent
         // تنها پوشش ردیف های نمونه محدود می شود — خطای صفر/تهی باید در نمونه ظاهر شود ولی View نباید سنگین شود
         private const int MaxSampleRows = 5000;
 
-        // نوع View فروش و الگوی پیش فرض صورتحساب
+        // الگوی پیش فرض صورتحساب
         private const byte SalePattern = 1;
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace TorleLix.Agent
         /// <summary>
         /// Kinds checked when the caller names none.
         /// </summary>
-        private static readonly byte[] AllKinds = { 1, 2, 3 };
+        private static readonly byte[] AllKinds = { AccountingInvoiceKinds.Sale, AccountingInvoiceKinds.Return, AccountingInvoiceKinds.Export };
 
         // ستون هایی که بدون آن هیچ صورتحساب فروشی ارسال نمی شود
         private static readonly HashSet<string> SaleEssentialColumns = New(
@@ -304,7 +304,7 @@ namespace TorleLix.Agent
 
             // ستون های اختیاری که نیستند
             // برای View فروش، نبودن هر ستون با توجه به صورتحساب های نمونه سنجیده می شود
-            if (kind == SalePattern)
+            if (kind == AccountingInvoiceKinds.Sale)
             {
                 await ReportMissingSaleColumnsAsync(connection, report, actual, missingOptional, sampleRows)
                     .ConfigureAwait(false);
@@ -486,7 +486,7 @@ namespace TorleLix.Agent
 
             // The sale view's row key orders the sample. Without it the TOP rows come in no
             // defined order.
-            string rowKey = AccountingViewExpectations.RowKey(1);
+            string rowKey = AccountingViewExpectations.RowKey(AccountingInvoiceKinds.Sale);
             string sampleRef = SampleSql(
                 viewName,
                 actual.ContainsKey(rowKey) ? rowKey : null,
@@ -579,7 +579,7 @@ namespace TorleLix.Agent
                 // Date types under a text contract give a warning, unknown types give an error,
                 // and numeric types give a warning because they convert to text but lose leading
                 // zeros.
-                case "text":
+                case ViewColumnKinds.Text:
                     if (DateTypes.Contains(found.TypeName))
                     {
                         report.findings.Add(Warning(
@@ -606,8 +606,8 @@ namespace TorleLix.Agent
 
                     break;
 
-                case "integer":
-                case "decimal":
+                case ViewColumnKinds.Integer:
+                case ViewColumnKinds.Decimal:
                     // Text in a numeric contract column is an error, while a decimal type in an
                     // integer column is only a warning.
                     if (TextTypes.Contains(found.TypeName))
@@ -624,7 +624,7 @@ namespace TorleLix.Agent
                             "ستون عددی، تاریخ تعریف شده",
                             "ستون «" + column.name + "» باید عدد باشد ولی " + found.TypeName + " است."));
                     }
-                    else if (column.kind == "integer" && DecimalTypes.Contains(found.TypeName))
+                    else if (column.kind == ViewColumnKinds.Integer && DecimalTypes.Contains(found.TypeName))
                     {
                         // مقدار اعشاری در ستون صحیح گرد می شود
                         report.findings.Add(Warning(
@@ -635,7 +635,7 @@ namespace TorleLix.Agent
 
                     break;
 
-                case "date":
+                case ViewColumnKinds.Date:
                     // Any non-date SQL type, including text holding a date, fails this check.
                     if (!DateTypes.Contains(found.TypeName))
                     {
