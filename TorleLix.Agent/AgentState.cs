@@ -110,8 +110,7 @@ namespace TorleLix.Agent
                     .Where(x => x != null && x.FiscalYear != fiscalYear).ToList();
                 if (database != null) company.FiscalYearDatabases.Add(database);
                 // Kept sorted by fiscal year so saved settings and reports list years in order.
-                company.FiscalYearDatabases = (company.FiscalYearDatabases ??
-                    new List<FiscalYearDatabaseSettings>())
+                company.FiscalYearDatabases = company.FiscalYearDatabases
                     .OrderBy(x => x.FiscalYear).ToList();
                 return current;
             });
@@ -138,9 +137,9 @@ namespace TorleLix.Agent
                 return _fiscalYearChecks.TryGetValue(FiscalYearKey(companyId, fiscalYear), out var c) ? c : null;
         }
 
-        public System.Collections.Generic.List<FiscalYearDatabaseInfo> DescribeFiscalYearDatabases(CompanySettings company)
+        public List<FiscalYearDatabaseInfo> DescribeFiscalYearDatabases(CompanySettings company)
         {
-            return (company?.FiscalYearDatabases ?? new System.Collections.Generic.List<FiscalYearDatabaseSettings>())
+            return (company?.FiscalYearDatabases ?? new List<FiscalYearDatabaseSettings>())
                 .Where(x => x != null).OrderBy(x => x.FiscalYear)
                 .Select(x =>
                 {
@@ -368,7 +367,7 @@ namespace TorleLix.Agent
                     connectionStatus = check == null ? AgentConnectionStatuses.Unknown : (check.Ok ? AgentConnectionStatuses.Ok : AgentConnectionStatuses.Failed),
                     connectionMessage = check?.Message,
                     connectionCheckedAtUtc = check?.CheckedAtUtc,
-                    fiscalYearDatabases = this.DescribeFiscalYearDatabases(company)
+                    fiscalYearDatabases = DescribeFiscalYearDatabases(company)
                 });
             }
             return report;

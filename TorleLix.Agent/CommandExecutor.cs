@@ -75,20 +75,20 @@ namespace TorleLix.Agent
                     return new PingResult { agentVersion = ServerClient.AgentVersion, machineName = Environment.MachineName, agentTimeUtc = DateTime.UtcNow };
 
                 case "TestConnection":
-                    var what = RequireCompany(command);
+                    var testCompany = RequireCompany(command);
                     // A null fiscalYear resolves to the main database; a given year resolves to
                     // that year's database.
-                    var testTarget = CompanyDatabases.For(what).Resolve(Payload<DatabaseTargetPayload>(command).fiscalYear);
+                    var testTarget = CompanyDatabases.For(testCompany).Resolve(Payload<DatabaseTargetPayload>(command).fiscalYear);
                     var test = await new AccountingDatabase(testTarget.Connection).TestConnectionAsync().ConfigureAwait(false);
                     // The check result is recorded against whichever database was actually tested,
                     // the main one or the year's own.
                     if (testTarget.IsMain)
                     {
-                        _state.RecordConnectionCheck(what.CompanyId, test.ok, test.message);
+                        _state.RecordConnectionCheck(testCompany.CompanyId, test.ok, test.message);
                     }
                     else
                     {
-                        _state.RecordFiscalYearCheck(what.CompanyId, testTarget.FiscalYear.Value, test.ok, test.message);
+                        _state.RecordFiscalYearCheck(testCompany.CompanyId, testTarget.FiscalYear.Value, test.ok, test.message);
                     }
                     return test;
 

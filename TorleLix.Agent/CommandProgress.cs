@@ -152,7 +152,7 @@ namespace TorleLix.Agent
                     {
                         await _send(next, cancellation.Token).ConfigureAwait(false);
                     }
-                    catch (ServerApiException notALive) when (notALive.StatusCode == HttpStatusCode.NotFound)
+                    catch (ServerApiException missing) when (missing.StatusCode == HttpStatusCode.NotFound)
                     {
                         lock (_sync)
                         {

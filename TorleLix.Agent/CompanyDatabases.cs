@@ -23,7 +23,7 @@ namespace TorleLix.Agent
             if (company == null) throw new ArgumentNullException("company");
             var main = company.Database ?? new DatabaseConnectionSettings();
             var years = (company.FiscalYearDatabases ?? new List<FiscalYearDatabaseSettings>())
-                .Where(delegate(FiscalYearDatabaseSettings x)
+                .Where(x =>
                 {
                     // Entries that are invalid, have an empty range or point at the main database
                     // are dropped.
@@ -33,10 +33,10 @@ namespace TorleLix.Agent
                         x.DateToExclusive > x.DateFrom &&
                         !SameDatabase(x.Database, main.Database);
                 })
-                .GroupBy(delegate(FiscalYearDatabaseSettings x) { return x.FiscalYear; })
-                .Select(delegate(IGrouping<int, FiscalYearDatabaseSettings> x) { return x.Last(); })
-                .OrderBy(delegate(FiscalYearDatabaseSettings x) { return x.FiscalYear; })
-                .Select(delegate(FiscalYearDatabaseSettings x)
+                .GroupBy(x => x.FiscalYear)
+                .Select(x => x.Last())
+                .OrderBy(x => x.FiscalYear)
+                .Select(x =>
                 {
                     return new DatabaseTarget
                     {
@@ -59,7 +59,7 @@ namespace TorleLix.Agent
         {
             // A null year means the main database. A year that is not configured throws.
             if (fiscalYear == null) return Main;
-            var year = Years.FirstOrDefault(delegate(DatabaseTarget x) { return x.FiscalYear == fiscalYear.Value; });
+            var year = Years.FirstOrDefault(x => x.FiscalYear == fiscalYear.Value);
             if (year == null) throw new CommandException(AgentErrorCodes.InvalidPayload, FiscalYearRouter.UnknownYearMessage(fiscalYear.Value));
             return year;
         }
@@ -72,7 +72,7 @@ namespace TorleLix.Agent
             {
                 localId = value;
                 // This returns null when the decoded year has no configured database.
-                return Years.FirstOrDefault(delegate(DatabaseTarget x) { return x.FiscalYear == year; });
+                return Years.FirstOrDefault(x => x.FiscalYear == year);
             }
             localId = id;
             return Main;
@@ -95,7 +95,7 @@ namespace TorleLix.Agent
                 if (start < end) segments.Add(new DatabaseSegment(year, start, end));
             }
             DateTime? current = from;
-            foreach (var year in Years.OrderBy(delegate(DatabaseTarget x) { return x.DateFrom; }))
+            foreach (var year in Years.OrderBy(x => x.DateFrom))
             {
                 if (toExclusive.HasValue && year.DateFrom >= toExclusive.Value) break;
                 if (current.HasValue && year.DateToExclusive <= current.Value) continue;

@@ -58,7 +58,7 @@ namespace TorleLix.Core
             var statusOverride = StatusOverride;
             if (statusOverride != null)
             {
-                return await Task.FromResult(statusOverride()).ConfigureAwait(false);
+                return statusOverride();
             }
 
             var response = await SendAsync(AgentControl.Actions.Status, null, timeoutMs, cancellationToken).ConfigureAwait(false);

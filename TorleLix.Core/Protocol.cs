@@ -61,22 +61,22 @@ namespace TorleLix.Core
             security.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
                 PipeAccessRights.FullControl,
-                System.Security.AccessControl.AccessControlType.Deny));
+                AccessControlType.Deny));
 
             security.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
                 PipeAccessRights.ReadWrite,
-                System.Security.AccessControl.AccessControlType.Allow));
+                AccessControlType.Allow));
 
             security.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                 PipeAccessRights.FullControl,
-                System.Security.AccessControl.AccessControlType.Allow));
+                AccessControlType.Allow));
 
             security.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                 PipeAccessRights.FullControl,
-                System.Security.AccessControl.AccessControlType.Allow));
+                AccessControlType.Allow));
 
             return security;
         }
